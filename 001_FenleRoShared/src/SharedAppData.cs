@@ -64,7 +64,7 @@ public static class SecureUpdateStorage
             inheritance,
             PropagationFlags.None,
             AccessControlType.Allow));
-        info.SetAccessControl(acl);
+        SharedAppData.SetAccessControlWhereSupported(info, acl);
     }
 }
 
@@ -135,7 +135,21 @@ public static class SharedAppData
             inheritance,
             PropagationFlags.None,
             AccessControlType.Allow));
-        info.SetAccessControl(acl);
+        SetAccessControlWhereSupported(info, acl);
+    }
+
+    /// <summary>
+    /// Mono has no ACLs and throws PlatformNotSupportedException; there only this call is passed over.
+    /// </summary>
+    internal static void SetAccessControlWhereSupported(DirectoryInfo info, DirectorySecurity acl)
+    {
+        try
+        {
+            info.SetAccessControl(acl);
+        }
+        catch (PlatformNotSupportedException)
+        {
+        }
     }
 
     /// <summary>

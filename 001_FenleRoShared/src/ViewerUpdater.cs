@@ -181,8 +181,8 @@ public sealed class ViewerUpdater
                 existingSize = 0;
             }
 
-            await using Stream responseStream = await response.Content.ReadAsStreamAsync(cancellationToken);
-            await using FileStream output = new FileStream(
+            using Stream responseStream = await response.Content.ReadAsStreamAsync(cancellationToken);
+            using FileStream output = new FileStream(
                 partialDestination,
                 isResuming ? FileMode.Append : FileMode.Create,
                 FileAccess.Write,
@@ -192,6 +192,7 @@ public sealed class ViewerUpdater
 
             await responseStream.CopyToAsync(output, 128 * 1024, cancellationToken);
             await output.FlushAsync(cancellationToken);
+            output.Dispose();
 
             long actualSize = new FileInfo(partialDestination).Length;
             // A short file is kept so the next attempt can resume from its length; only an

@@ -1,0 +1,15 @@
+using System.Windows.Forms;
+
+namespace FenleRo.RustDeskLauncher;
+
+/// <summary>
+/// The .NET 6 WinForms generator writes this class; net48 has no generator, so it is written here.
+/// </summary>
+internal static class ApplicationConfiguration
+{
+    public static void Initialize()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+    }
+}
