@@ -45,7 +45,7 @@ internal static class Program
         var settings = ViewerSettings.Load();
         using var httpClient = new HttpClient();
         var collector = new AuditCollector(settings);
-        var apiClient = new MitDeskApiClient(httpClient, settings);
+        var apiClient = new GalroTorApiClient(httpClient, settings);
         Application.Run(new TrayApplicationContext(collector, apiClient, settings, shouldShowStatus, showStatusEvent));
         return 0;
     }

@@ -389,7 +389,7 @@ public sealed partial class StatusForm : Form
             return L("Podaj prawidłowy numer telefonu.");
         if (string.IsNullOrWhiteSpace(_ticketSubject?.Text) || _ticketSubject.Text.Trim().Length < 3)
             return L("Podaj temat zgłoszenia.");
-        if (string.IsNullOrWhiteSpace(_ticketTinyEditor?.PlainText) || _ticketTinyEditor.PlainText.Length < 3)
+        if ((_ticketTinyEditor?.PlainText ?? _ticketDescription?.Text.Trim() ?? "").Length < 3)
             return L("Opisz problem w zgłoszeniu.");
         return null;
     }
@@ -397,7 +397,8 @@ public sealed partial class StatusForm : Form
     private List<string> ParseTicketCcEmails()
     {
         return (_ticketCcEmails?.Text ?? "")
-            .Split([',', ';', '\n', '\r'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Split([',', ';', '\n', '\r'], StringSplitOptions.RemoveEmptyEntries)
+            .Select(value => value.Trim()).Where(value => value.Length > 0)
             .Select(value => value.ToLowerInvariant())
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();

@@ -8,6 +8,7 @@ using System.Runtime.InteropServices;
 using FenleRo.Shared;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
+using static FenleRo.Tray.TrayApplicationContext;
 
 namespace FenleRo.Tray;
 
@@ -30,7 +31,7 @@ public sealed partial class StatusForm : Form
                 WriteIndented = true
             }));
 
-            var executable = Environment.ProcessPath
+            var executable = Application.ExecutablePath
                 ?? throw new InvalidOperationException("Nie można ustalić ścieżki aplikacji Pomoc jalraNix.pl.");
             using var process = Process.Start(new ProcessStartInfo
             {
@@ -179,6 +180,7 @@ public sealed partial class StatusForm : Form
         button.Height = 28;
         button.MinimumSize = new Size(button.Width, button.Height);
         button.Margin = new Padding(0, 0, 5, 0);
+        button.Padding = Padding.Empty;
         button.Font = ViewerBranding.UiFont(9.5f, style);
         button.UseMnemonic = false;
         button.TabStop = false;
@@ -399,7 +401,7 @@ public sealed partial class StatusForm : Form
         };
     }
 
-    private static void AddInput(TableLayoutPanel layout, string label, Control input, int column, int row, int columnSpan)
+    private static void AddInput(TableLayoutPanel layout, string label, Control input, int column, int row, int span = 1)
     {
         var field = new TableLayoutPanel
         {
@@ -433,7 +435,7 @@ public sealed partial class StatusForm : Form
             field.Controls.Add(input, 0, 1);
         }
         layout.Controls.Add(field, column, row);
-        layout.SetColumnSpan(field, columnSpan);
+        layout.SetColumnSpan(field, span);
     }
 
     private static Label CreateFieldLabel(string text)
@@ -461,9 +463,8 @@ public sealed partial class StatusForm : Form
             Font = ViewerBranding.UiFont(9.7f),
             ForeColor = ViewerBranding.Text,
             BackColor = Color.White,
-            PlaceholderText = placeholder,
             Margin = Padding.Empty
-        };
+        }.SetPlaceholder(placeholder);
     }
 
     private static Control CreateCompactLoginField(string label, TextBox textBox)

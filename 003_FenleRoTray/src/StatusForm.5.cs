@@ -7,7 +7,7 @@ namespace FenleRo.Tray;
 public sealed partial class StatusForm : Form {
     enum ViewerTab { Status, Ticket, MyTickets, Settings }
 
-    KeyEventHandler LoginOnEnter(string email, string password, bool signIn) => async (_, key) => {
+    KeyEventHandler LoginOnEnter(TextBox email, TextBox password, Button signIn) => async (_, key) => {
         if (key.KeyCode != Keys.Enter) return;
         key.SuppressKeyPress = true;
         await LoginCustomerAsync(email, password, signIn);

@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -19,7 +20,7 @@ public sealed class TrayApplicationContext : ApplicationContext
     private const string TrayProductName = "Pomoc jalraNix.pl";
 
     private readonly AuditCollector _collector;
-    private readonly MitDeskApiClient _apiClient;
+    private readonly GalroTorApiClient _apiClient;
     private ViewerSettings _settings;
     private readonly NotifyIcon _notifyIcon;
     private readonly Timer _approvalTimer;
@@ -34,7 +35,7 @@ public sealed class TrayApplicationContext : ApplicationContext
 
     public TrayApplicationContext(
         AuditCollector collector,
-        MitDeskApiClient apiClient,
+        GalroTorApiClient apiClient,
         ViewerSettings settings,
         bool showStatusOnStartup = false,
         EventWaitHandle? showStatusEvent = null)
@@ -174,7 +175,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         HttpClient? temporaryClient = ReferenceEquals(activeSettings, _settings) ? null : new HttpClient();
         var activeApiClient = ReferenceEquals(activeSettings, _settings)
             ? _apiClient
-            : new MitDeskApiClient(temporaryClient!, activeSettings);
+            : new GalroTorApiClient(temporaryClient!, activeSettings);
         try
         {
             _notifyIcon.ShowBalloonTip(3000, TrayProductName, L("Trwa audyt. Zbieram dane i wysyłam je do Centrum Pomocy..."), ToolTipIcon.Info);
@@ -267,7 +268,7 @@ public sealed class TrayApplicationContext : ApplicationContext
 
             var settings = ViewerSettings.Load();
             using var httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
-            var client = new MitDeskApiClient(httpClient, settings);
+            var client = new GalroTorApiClient(httpClient, settings);
             var page = await client.GetCustomerTicketNotificationsAsync(session.AccessToken, session.LastNotificationMessageId, 20);
             if (page is null)
             {
@@ -300,7 +301,7 @@ public sealed class TrayApplicationContext : ApplicationContext
                 : F("Masz {0} nowych odpowiedzi konsultanta. Ostatnia: {1} – {2}", page.Items.Count, newest.TicketNumber, newest.Subject);
             _notifyIcon.ShowBalloonTip(10000, L("Konsultant odpowiedział na zgłoszenie"), message, ToolTipIcon.Info);
         }
-        catch (MitDeskApiException ex) when (ex.StatusCode == HttpStatusCode.Unauthorized)
+        catch (GalroTorApiException ex) when (ex.StatusCode == HttpStatusCode.Unauthorized)
         {
             CustomerSessionStore.Clear();
             ViewerLogger.Info("Customer session expired while checking ticket notifications.");
@@ -404,7 +405,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         }
     }
 
-    private static UpdateStatus? ReadUpdateStatus()
+    internal static UpdateStatus? ReadUpdateStatus()
     {
         var path = Path.Combine(SharedAppData.DirectoryPath, "update-status.json");
         if (!File.Exists(path))
@@ -428,7 +429,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         return DateTimeOffset.UtcNow - status.UpdatedAt.Value.ToUniversalTime() > UpdateStatusTimeout(status.Status);
     }
 
-    private static TimeSpan UpdateStatusTimeout(string status)
+    internal static TimeSpan UpdateStatusTimeout(string status)
         => status switch
         {
             "requested" => TimeSpan.FromMinutes(3),
@@ -436,15 +437,15 @@ public sealed class TrayApplicationContext : ApplicationContext
             _ => TimeSpan.FromMinutes(15)
         };
 
-    private static bool IsProgressUpdateStatus(string? status)
+    internal static bool IsProgressUpdateStatus(string? status)
         => status is "requested" or "checking" or "starting";
 
-    private sealed class UpdateStatus
+    internal sealed class UpdateStatus
     {
         public string Status { get; init; } = "";
         public string? TargetVersion { get; init; }
-        public string? Error { get; init; }
-        public DateTimeOffset? UpdatedAt { get; init; }
+        [JsonPropertyName("errorMessage")] public string? Error { get; init; }
+        [JsonPropertyName("timestampUtc")] public DateTimeOffset? UpdatedAt { get; init; }
     }
 
     private void CheckChatMessages()

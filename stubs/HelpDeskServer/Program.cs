@@ -130,7 +130,7 @@ app.MapGet("/api/agent/update-manifest", (HttpRequest req, string? platform, str
     return Ok(new
     {
         component = "viewer", platform = platform ?? "windows", architecture = arch, channel = channel ?? "stable",
-        version = newest.match.Groups[2].Value, url = $"{req.Scheme}://{req.Host}/updates/{Uri.EscapeDataString(name)}",
+        version = newest.match.Groups[2].Value, url = $"{Environment.GetEnvironmentVariable("INSTALLER_BASE_URL") ?? $"{req.Scheme}://{req.Host}"}/updates/{Uri.EscapeDataString(name)}",
         sha256 = Convert.ToHexStringLower(SHA256.HashData(stream)), size_bytes = stream.Length, mandatory = false,
         silent_args = new[] { "/VERYSILENT", "/SUPPRESSMSGBOXES", "/NORESTART" }
     });

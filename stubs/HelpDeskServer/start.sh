@@ -2,7 +2,8 @@
 # Starts the stand-in for the help-desk server: makes a self-signed certificate for localhost (once),
 # makes the system and Mono trust it, builds the server and runs it in the foreground.
 # Listens on https://localhost:5443 unless --urls URL (argument) or ASPNETCORE_URLS (env) says otherwise.
-# Env: INSTALLERS_DIR (folder of fenleRo-Setup-<arch>-<version>.exe files), CUSTOMER_TOKEN_MINUTES (default 480).
+# Env: INSTALLERS_DIR (folder of fenleRo-Setup-<arch>-<version>.exe files), CUSTOMER_TOKEN_MINUTES (default 480),
+# INSTALLER_BASE_URL (scheme://host[:port] the manifest names for installer downloads; default: the request's own).
 set -euo pipefail
 cd "$(dirname "$0")"
 mkdir -p .cert

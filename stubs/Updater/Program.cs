@@ -1,6 +1,8 @@
 // Stand-in for the guarded fenleRo updater: takes the update lock, confirms it through the named
 // event, runs the installer with its '|'-separated arguments and writes the outcome to the status store.
 using System.Diagnostics;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using FenleRo.Shared;
 
 namespace FenleRo.Updater;
@@ -13,6 +15,16 @@ static class Program
         for (var i = 0; i + 1 < args.Length; i += 2)
             options[args[i]] = args[i + 1];
 
+        // The service starts a lone copy of this program, so its libraries are loaded from the install tree.
+        var libraries = Path.Combine(options.GetValueOrDefault("--install-root") ?? "", "Updater");
+        AppDomain.CurrentDomain.AssemblyResolve += (_, e) => Path.Combine(libraries, new AssemblyName(e.Name).Name + ".dll") is var path
+            && File.Exists(path) ? Assembly.LoadFrom(path) : null;
+        return Run(options);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static int Run(Dictionary<string, string> options)
+    {
         var current = options.GetValueOrDefault("--current-version");
         var target = options.GetValueOrDefault("--target-version");
         int? commandId = int.TryParse(options.GetValueOrDefault("--command-id"), out var id) ? id : null;
