@@ -46,7 +46,8 @@ internal static class Program
         using var httpClient = new HttpClient();
         var collector = new AuditCollector(settings);
         var apiClient = new GalroTorApiClient(httpClient, settings);
-        Application.Run(new TrayApplicationContext(collector, apiClient, settings, shouldShowStatus, showStatusEvent));
+        using var context = new TrayApplicationContext(collector, apiClient, settings, shouldShowStatus, showStatusEvent);
+        Application.Run(context);
         return 0;
     }
 

@@ -216,8 +216,9 @@ public sealed class TrayApplicationContext : ApplicationContext
     {
         try
         {
-            _settings = ViewerSettings.Load();
-            ViewerLocalization.Use(_settings.Language);
+            var loaded = ViewerSettings.Load();
+            ViewerLocalization.Use(loaded.Language);
+            return loaded;
         }
         catch (Exception ex)
         {
