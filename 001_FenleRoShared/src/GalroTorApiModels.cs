@@ -76,7 +76,7 @@ public sealed class CustomerTicketPage
     public List<CustomerTicketSummary> Items { get; set; } = new();
 }
 
-public sealed class CustomerTicketSummary
+public class CustomerTicketSummary
 {
     public string PublicId { get; set; } = "";
     public string TicketNumber { get; set; } = "";
@@ -87,15 +87,8 @@ public sealed class CustomerTicketSummary
     public DateTimeOffset? UpdatedAt { get; set; }
 }
 
-public sealed class CustomerTicketDetail
+public sealed class CustomerTicketDetail : CustomerTicketSummary
 {
-    public string PublicId { get; set; } = "";
-    public string TicketNumber { get; set; } = "";
-    public string Subject { get; set; } = "";
-    public string Status { get; set; } = "";
-    public string Priority { get; set; } = "";
-    public DateTimeOffset? CreatedAt { get; set; }
-    public DateTimeOffset? UpdatedAt { get; set; }
     public List<CustomerTicketMessage> Messages { get; set; } = new();
 }
 

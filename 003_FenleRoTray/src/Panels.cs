@@ -3,7 +3,7 @@ namespace FenleRo.Tray;
 /// <summary>
 /// A white card with a thin border around its contents.
 /// </summary>
-internal sealed class InfoCardPanel : Panel
+internal class InfoCardPanel : Panel
 {
     public InfoCardPanel()
     {
@@ -22,18 +22,10 @@ internal sealed class InfoCardPanel : Panel
 /// <summary>
 /// The white surface with a border that holds a borderless input box.
 /// </summary>
-internal sealed class InputSurfacePanel : Panel
+internal sealed class InputSurfacePanel : InfoCardPanel
 {
     public InputSurfacePanel()
     {
-        DoubleBuffered = true;
-        ResizeRedraw = true;
         BackColor = Color.White;
-    }
-
-    protected override void OnPaint(PaintEventArgs e)
-    {
-        base.OnPaint(e);
-        ControlPaint.DrawBorder(e.Graphics, ClientRectangle, ViewerBranding.Border, ButtonBorderStyle.Solid);
     }
 }
