@@ -261,9 +261,10 @@ public static class RustDeskIntegration
                         // DisplayIcon may hold "path.exe,0". The quotes are stripped and the icon
                         // index after the comma is dropped.
                         var cleaned = value.Trim().Trim('"');
-                        if (cleaned.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+                        var iconPath = cleaned.Split(',')[0].TrimEnd('"');
+                        if (iconPath.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
                         {
-                            yield return cleaned.Split(',')[0];
+                            yield return iconPath;
                         }
                         else
                         {

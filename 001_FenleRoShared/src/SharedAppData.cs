@@ -42,14 +42,19 @@ public static class SecureUpdateStorage
     }
 
     /// <summary>
-    /// Replaces the whole ACL rather than adding to it, and child items inherit it. The caller
-    /// needs rights to change permissions.
+    /// Replaces the whole ACL rather than adding to it, makes Administrators the owner, and child
+    /// items inherit it. A link in the folder's place is removed, not followed, so the ACL never
+    /// lands on another folder. The caller needs rights to change permissions and owner.
     /// </summary>
     private static void ApplyProtectedAcl(string path)
     {
+        var existing = new DirectoryInfo(path);
+        if (existing.Exists && existing.Attributes.HasFlag(FileAttributes.ReparsePoint))
+            existing.Delete();
         Directory.CreateDirectory(path);
         var info = new DirectoryInfo(path);
         var acl = new DirectorySecurity();
+        acl.SetOwner(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null));
         acl.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
         var inheritance = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
         acl.AddAccessRule(new FileSystemAccessRule(

@@ -352,7 +352,7 @@ public sealed class ViewerUpdater
             WorkingDirectory = persistedUpdaterDirectory
         };
 
-        Process process = Process.Start(startInfo) 
+        using Process process = Process.Start(startInfo) 
             ?? throw new InvalidOperationException("Could not start the guarded fenleRo updater.");
 
         // The lock is released only after the updater process has started, so the updater can take

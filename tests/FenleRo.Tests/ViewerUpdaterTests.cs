@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
@@ -115,6 +116,33 @@ public sealed class ViewerUpdaterTests : IDisposable
 
         Assert.Equal(new[] { "bytes=400-", null }, handler.Requests.Skip(1).Select(r => r.Range));
         Assert.Equal(Installer, File.ReadAllBytes(Destination));
+    }
+
+    [Fact]
+    public async Task LinkInPlaceOfTheUpdateFolder_IsReplacedNotFollowed()
+    {
+        var aside = SecureUpdateStorage.DirectoryPath + ".aside";
+        var target = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "fenlero-link-" + Guid.NewGuid().ToString("N"))).FullName;
+        if (_updatesFolderExisted)
+            Directory.Move(SecureUpdateStorage.DirectoryPath, aside);
+        try
+        {
+            Process.Start("ln", $"-s \"{target}\" \"{SecureUpdateStorage.DirectoryPath}\"")!.WaitForExit();
+
+            await Assert.ThrowsAsync<FileNotFoundException>(() => CheckAsync(Run(_ => Bytes(HttpStatusCode.OK, Installer))));
+
+            Assert.False(new DirectoryInfo(SecureUpdateStorage.DirectoryPath).Attributes.HasFlag(FileAttributes.ReparsePoint));
+            Assert.Equal(Installer, File.ReadAllBytes(Destination));
+            Assert.Empty(Directory.GetFileSystemEntries(target));
+        }
+        finally
+        {
+            var updates = new DirectoryInfo(SecureUpdateStorage.DirectoryPath);
+            updates.Delete(!updates.Attributes.HasFlag(FileAttributes.ReparsePoint));
+            if (_updatesFolderExisted)
+                Directory.Move(aside, SecureUpdateStorage.DirectoryPath);
+            Directory.Delete(target, true);
+        }
     }
 
     [Fact]
