@@ -276,6 +276,8 @@ public sealed partial class StatusForm : Form
     {
         var number = string.IsNullOrWhiteSpace(ticket?.DisplayNumber) ? "-" : ticket!.DisplayNumber;
         var hasPortal = !string.IsNullOrWhiteSpace(ticket?.PublicId);
+        using var dialogFont = new Font("Segoe UI", 10F, FontStyle.Regular, GraphicsUnit.Point);
+        using var titleFont = new Font(dialogFont, FontStyle.Bold);
         using var dialog = new Form
         {
             Text = "Pomoc jalraNix.pl",
@@ -290,7 +292,7 @@ public sealed partial class StatusForm : Form
             ShowInTaskbar = false,
             MinimumSize = new Size(640, 360),
             Padding = new Padding(24),
-            Font = new Font("Segoe UI", 10F, FontStyle.Regular, GraphicsUnit.Point)
+            Font = dialogFont
         };
 
         var panel = new TableLayoutPanel
@@ -314,7 +316,7 @@ public sealed partial class StatusForm : Form
         {
             AutoSize = true,
             Text = L("Twoje zgłoszenie zostało przyjęte poprawnie."),
-            Font = new Font(dialog.Font, FontStyle.Bold),
+            Font = titleFont,
             ForeColor = ViewerBranding.Text,
             Dock = DockStyle.Top,
             MaximumSize = new Size(560, 0),

@@ -91,11 +91,14 @@ public sealed partial class StatusForm : Form
 
     private void RebuildUi(ViewerTab targetTab)
     {
+        var oldControls = _tabContents.Values.Concat(Controls.Cast<Control>()).ToList();
         _contentPanel.Controls.Clear();
         _tabButtons.Clear();
         _tabContents.Clear();
         Controls.Clear();
         Controls.Add(CreateRoot());
+        // The controls kept in fields for reuse sit in the new screens by now, so the old ones go.
+        foreach (var control in oldControls) control.Dispose();
         _activeTab = (ViewerTab)(-1);
         ShowTab(targetTab);
         RefreshState();

@@ -124,7 +124,7 @@ public sealed partial class StatusForm : Form
 
             if (TryExtractRtfBinaryPictImage(block, out image)) return true;
 
-            var cleaned = RtfEscapedByteRegex.Replace(block, "");
+            var cleaned = RtfEscapedByteRegex.Replace(RtfPictureGroupText(block), "");
             cleaned = RtfControlWordRegex.Replace(cleaned, "");
             var hex = Regex.Replace(cleaned, "[^0-9a-fA-F]", "");
             if (hex.Length < 16) return false;
@@ -174,6 +174,24 @@ public sealed partial class StatusForm : Form
                 searchAt = end + 1;
             }
             return blocks;
+        }
+
+        // Only the picture group's own text holds the picture; nested groups such as \*\picprop or
+        // \*\blipuid are left out, and a space stands in for each brace so that no words run together.
+        private static string RtfPictureGroupText(string block)
+        {
+            var builder = new StringBuilder(block.Length);
+            var depth = 0;
+            for (var i = 0; i < block.Length; i++)
+            {
+                if ((block[i] is '{' or '}') && !IsEscapedRtfCharacter(block, i))
+                {
+                    depth += block[i] == '{' ? 1 : -1;
+                    builder.Append(' ');
+                }
+                else if (depth == 1) builder.Append(block[i]);
+            }
+            return builder.ToString();
         }
 
         private static bool IsEscapedRtfCharacter(string value, int index)

@@ -35,7 +35,7 @@ internal sealed class TinyMceEditor : UserControl {
         Controls.Add(_webView);
         _fallback.TextChanged += (_, _) => {
             if (!_webView.Visible) {
-                _html = WebUtility.HtmlEncode(_fallback.Text).Replace("\r\n", "<br>", StringComparison.Ordinal);
+                _html = Regex.Replace(WebUtility.HtmlEncode(_fallback.Text), "\r?\n", "<br>");
                 ContentChanged?.Invoke(this, EventArgs.Empty);
             }
         };

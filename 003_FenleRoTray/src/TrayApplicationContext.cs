@@ -91,6 +91,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         _notifyIcon.BalloonTipClicked += (_, _) =>
         {
             var reference = _pendingCustomerTicketReference;
+            _pendingCustomerTicketReference = null;
             if (string.IsNullOrWhiteSpace(reference))
             {
                 return;
@@ -98,6 +99,7 @@ public sealed class TrayApplicationContext : ApplicationContext
 
             StatusForm.OpenCustomerPortalInBrowser(ViewerSettings.Load(), reference);
         };
+        _notifyIcon.BalloonTipClosed += (_, _) => _pendingCustomerTicketReference = null;
 
         _approvalTimer = new Timer { Interval = 1000 };
         _approvalTimer.Tick += (_, _) =>
@@ -295,12 +297,13 @@ public sealed class TrayApplicationContext : ApplicationContext
             }
 
             var newest = page.Items[^1];
-            _pendingCustomerTicketReference = newest.TicketPublicId;
             var text = NormalizeNotificationText(newest.MessageText);
             var message = page.Items.Count == 1
                 ? $"{newest.TicketNumber}: {newest.Subject}\r\n{text}"
                 : F("Masz {0} nowych odpowiedzi konsultanta. Ostatnia: {1} – {2}", page.Items.Count, newest.TicketNumber, newest.Subject);
             _notifyIcon.ShowBalloonTip(10000, L("Konsultant odpowiedział na zgłoszenie"), message, ToolTipIcon.Info);
+            // Set once the balloon is up: showing it closes the one before, and a closed balloon drops the reference.
+            _pendingCustomerTicketReference = newest.TicketPublicId;
         }
         catch (GalroTorApiException ex) when (ex.StatusCode == HttpStatusCode.Unauthorized)
         {
