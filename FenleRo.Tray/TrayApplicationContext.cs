@@ -23,7 +23,7 @@ public sealed class TrayApplicationContext : ApplicationContext
     private readonly GalroTorApiClient _apiClient;
     private ViewerSettings _settings;
     private readonly NotifyIcon _notifyIcon;
-    private readonly Timer _approvalTimer;
+    private readonly Timer _pollTimer;
     private readonly EventWaitHandle? _showStatusEvent;
     private readonly ToolStripMenuItem _updateStatusItem;
     private StatusForm? _statusForm;
@@ -101,8 +101,8 @@ public sealed class TrayApplicationContext : ApplicationContext
         };
         _notifyIcon.BalloonTipClosed += (_, _) => _pendingCustomerTicketReference = null;
 
-        _approvalTimer = new Timer { Interval = 1000 };
-        _approvalTimer.Tick += (_, _) =>
+        _pollTimer = new Timer { Interval = 1000 };
+        _pollTimer.Tick += (_, _) =>
         {
             if (_showStatusEvent?.WaitOne(0) == true)
             {
@@ -113,7 +113,7 @@ public sealed class TrayApplicationContext : ApplicationContext
             TryUpdateStatusIndicator();
             _ = TryCheckCustomerTicketNotificationsAsync();
         };
-        _approvalTimer.Start();
+        _pollTimer.Start();
 
         ViewerLogger.Info("Pomoc jalraNix.pl tray started.");
         RustDeskIntegration.EnsureRunning(settings);
@@ -160,7 +160,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         {
             _notifyIcon.Visible = false;
             _notifyIcon.Dispose();
-            _approvalTimer.Dispose();
+            _pollTimer.Dispose();
             _statusForm?.Dispose();
             foreach (var chatForm in _chatForms.Values)
             {
@@ -187,12 +187,12 @@ public sealed class TrayApplicationContext : ApplicationContext
             _notifyIcon.ShowBalloonTip(4000, TrayProductName, L("Audyt został wysłany."), ToolTipIcon.Info);
             ViewerLogger.Info("Inventory sent from tray.");
         }
-        catch (Exception innerEx)
+        catch (Exception ex)
         {
-            var failure = AgentConnectionFailure.FromException(innerEx);
-            AgentStateStore.UpdateRegistrationFailure(activeCollector.GetDeviceUid(), innerEx);
+            var failure = AgentConnectionFailure.FromException(ex);
+            AgentStateStore.UpdateRegistrationFailure(activeCollector.GetDeviceUid(), ex);
             _notifyIcon.ShowBalloonTip(8000, TrayProductName, failure.UserMessage, ToolTipIcon.Error);
-            ViewerLogger.Error(innerEx, "Tray inventory send failed");
+            ViewerLogger.Error(ex, "Tray inventory send failed");
         }
         finally
         {
@@ -411,7 +411,7 @@ public sealed class TrayApplicationContext : ApplicationContext
 
     internal static UpdateStatus? ReadUpdateStatus()
     {
-        var path = Path.Combine(SharedAppData.DirectoryPath, "update-status.json");
+        var path = ViewerUpdateStatusStore.Path;
         if (!File.Exists(path))
         {
             return null;
