@@ -236,7 +236,7 @@ public sealed partial class StatusForm : Form
                     ["app"] = "windows-tray",
                     ["hostname"] = Environment.MachineName,
                     ["os_version"] = Environment.OSVersion.VersionString,
-                    ["agent_version"] = "1.0.2"
+                    ["agent_version"] = ViewerBuildInfo.Version
                 },
                 Attachments = attachments
             }, _customerSessionToken);

@@ -217,7 +217,7 @@ public sealed partial class StatusForm : Form
                     return true;
                 if (data.GetDataPresent(DataFormats.Rtf) && data.GetData(DataFormats.Rtf) is string rtf && rtf.Contains(@"\pict", StringComparison.OrdinalIgnoreCase))
                     return true;
-                if (data.GetDataPresent("HTML Format") && data.GetData("HTML Format") is string html && html.Contains("<img", StringComparison.OrdinalIgnoreCase))
+                if (data.GetDataPresent(DataFormats.Html) && data.GetData(DataFormats.Html) is string html && html.Contains("<img", StringComparison.OrdinalIgnoreCase))
                     return true;
                 return HasImageFiles(data);
             }

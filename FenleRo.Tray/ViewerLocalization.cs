@@ -122,7 +122,7 @@ internal static class ViewerLocalization
             ["Zgłoszenie klienta"] = "Customer ticket",
             ["Pobieram treść zgłoszenia..."] = "Loading ticket details...",
             ["Nie znaleziono zgłoszenia."] = "Ticket not found.",
-            ["" + "Otwarto zgłoszenie {0}."] = "" + "Opened ticket {0}.",
+            ["Otwarto zgłoszenie {0}."] = "Opened ticket {0}.",
             ["Nie udało się pobrać treści zgłoszenia."] = "Could not load ticket details.",
             ["Odpowiedz konsultantowi"] = "Reply to consultant",
             ["Odpowiedź konsultanta"] = "Consultant reply",
